@@ -823,7 +823,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 			LogWriter.LogWriter.WriteLog(this.GetType().Name, GENERATE_FILES, "Find " + m_files.Count.ToString() + " files already under upload folder '" + m_folder + "'");
 
 			Process process = new Process();
-			process.StartInfo.FileName = "\"" + AppDomain.CurrentDomain.BaseDirectory.ToString() + "LogProcessor.exe\"";	
+			process.StartInfo.FileName = AppDomain.CurrentDomain.BaseDirectory.ToString() + "LogProcessor.exe";	
 			process.StartInfo.Arguments = "/auto ConfigFile=\"" + m_paramXmlPath + "SLMUsageLogUploadConfiguration.xml\"";
 			process.Start();
 			process.WaitForExit();
