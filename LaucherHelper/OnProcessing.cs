@@ -87,23 +87,19 @@ namespace BelneLia.RALLAREX.LaucherHelper
             {
                 ProcessRegistry.Register(process);
             }
-            try
+            process.StandardInput.Close();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            // A thread aborted here leaves the process registered, for OnProcessing.Kill.
+            process.WaitForExit();
+            if (ProcessRegistry != null)
             {
-                process.StandardInput.Close();
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-                process.WaitForExit();
-                Output = output.ToString();
-                return process.ExitCode;
+                ProcessRegistry.Unregister(process);
             }
-            finally
-            {
-                if (ProcessRegistry != null)
-                {
-                    ProcessRegistry.Unregister(process);
-                }
-                process.Dispose();
-            }
+            Output = output.ToString();
+            int exitCode = process.ExitCode;
+            process.Dispose();
+            return exitCode;
         }
 
         /// <summary>A file of the helper's own, deleted by Dispose.</summary>

@@ -23,7 +23,8 @@ namespace BelneLia.RALLAREX.LaucherHelper
         {
             m_server = server;
             m_user = user;
-            m_keyFile = keyFile;
+            // psftp is a native tool: it gets the key's path with this system's separators.
+            m_keyFile = keyFile.Replace('\\', Path.DirectorySeparatorChar);
             m_port = port;
         }
 

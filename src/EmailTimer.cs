@@ -484,7 +484,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 						continue;
 					}
 
-					string subject = "RE:BelneLia License Usage Log: " + fileNames[i].Substring(fileNames[i].LastIndexOf("\\") + 1);
+					string subject = "RE:BelneLia License Usage Log: " + Path.GetFileName(fileNames[i]);
 					// The extension is cut from the subject, so "abc.txt" gives "RE:BelneLia
 					// License Usage Log: abc".
 					subject = subject.Substring(0, subject.LastIndexOf("."));

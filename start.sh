@@ -1,0 +1,12 @@
+#!/usr/bin/env bash
+# Builds the start, starts the servers on loopback and runs the start in its application folder:
+#   bash start.sh EMAIL|SFTP|HTTP|HTTPS|server
+# A line on standard input (Enter), or its end, disposes of the timers and stops the servers.
+set -eu
+cd "$(dirname "$0")"
+dotnet build BelneLia.RALLAREX.ScheduleTimer.slnx
+bash stubs/servers.sh start
+trap 'bash stubs/servers.sh stop' EXIT
+app=example/bin/Debug/net48
+mkdir -p $app/UsageLogs
+MONO_IOMAP=all mono $app/BelneLia.RALLAREX.ScheduleTimer.Start.exe "$@"
