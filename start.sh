@@ -7,6 +7,10 @@ cd "$(dirname "$0")"
 dotnet build BelneLia.RALLAREX.ScheduleTimer.slnx
 bash stubs/servers.sh start
 trap 'bash stubs/servers.sh stop' EXIT
-app=example/bin/Debug/net48
-mkdir -p $app/UsageLogs
+app=$PWD/example/bin/Debug/net48
+mkdir -p $app/UsageLogs $app/Received
+if [ "${1:-}" = server ]; then
+  # The server side saves the mails' attachments into the folder of this registry value.
+  csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\\SOFTWARE\\BelneLia\\SLMLogParser\", \"LogFileDirectory\", \"$app/Received\");"
+fi
 MONO_IOMAP=all mono $app/BelneLia.RALLAREX.ScheduleTimer.Start.exe "$@"

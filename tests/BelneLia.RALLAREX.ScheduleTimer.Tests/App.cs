@@ -131,6 +131,9 @@ namespace BelneLia.RALLAREX.ScheduleTimer.Tests
             finally
             {
                 TimerFactory.Dispose(timers);
+                // A tick already queued when the timer stopped may still start: let it end here.
+                Thread.Sleep(1000);
+                timers.ForEach(timer => timer.WaitOne());
             }
         }
 
