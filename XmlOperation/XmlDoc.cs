@@ -91,29 +91,32 @@ namespace BelneLia.RALLAREX.XmlOperation
         public int GetRemoveDays() { return GetInt("RemoveDays", 30); }
     }
 
-    public class EMailXmlDoc : XmlDoc
+    /// <summary>The settings of a mailbox and its SMTP server.</summary>
+    public abstract class MailXmlDoc : XmlDoc
     {
-        public EMailXmlDoc(string folder) : base(folder) { }
+        protected MailXmlDoc(string folder) : base(folder) { }
 
-        /// <summary>The sender.</summary>
         public string GetMailBox() { return GetString("MailBox"); }
         public string GetSMTPServer() { return GetString("SMTPServer"); }
         public int GetSMTPPort() { return GetInt("SMTPPort", 25); }
         public string GetUserName() { return GetString("UserName"); }
         public string GetPassword() { return GetString("Password"); }
+    }
+
+    /// <summary>The customer side's sender (MailBox) and its SMTP server.</summary>
+    public class EMailXmlDoc : MailXmlDoc
+    {
+        public EMailXmlDoc(string folder) : base(folder) { }
+
         /// <summary>Where the usage logs are mailed.</summary>
         public string GetAspenMainBox() { return GetString("AspenMainBox"); }
     }
 
-    public class AspenEMailXmlDoc : XmlDoc
+    /// <summary>The server side's mailbox, its SMTP and its POP3 server.</summary>
+    public class AspenEMailXmlDoc : MailXmlDoc
     {
         public AspenEMailXmlDoc(string folder) : base(folder) { }
 
-        public string GetMailBox() { return GetString("MailBox"); }
-        public string GetSMTPServer() { return GetString("SMTPServer"); }
-        public int GetSMTPPort() { return GetInt("SMTPPort", 25); }
-        public string GetUserName() { return GetString("UserName"); }
-        public string GetPassword() { return GetString("Password"); }
         public string GetPopServer() { return GetString("PopServer"); }
         public int GetPopPort() { return GetInt("PopPort", 110); }
     }
