@@ -169,6 +169,8 @@ namespace BelneLia.RALLAREX.ScheduleTimer.Tests
             {
             }
             server.Stop();
+            // A tick that kept running sets its file aside and mails the admin: let it end here.
+            Assert.True(Task.Run(() => timers.ForEach(timer => timer.WaitOne())).Wait(60000));
             Assert.Contains("Running thread aborted.", App.Log());
             Assert.Contains("Thread was being aborted.", App.Log());
             // Where the file ends up is not asserted: Mono now and then lets SFTPTimer.UploadFile's
