@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using MailKit.Net.Pop3;
 using MailKit.Security;
@@ -112,11 +113,7 @@ namespace BelneLia.RALLAREX.LaucherHelper
                                 name = name ?? fileName;
                             }
                             name = (name ?? "Mail_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + i) + ".txt";
-                            MailboxAddress from = null;
-                            foreach (MailboxAddress address in message.From.Mailboxes)
-                            {
-                                from = from ?? address;
-                            }
+                            MailboxAddress from = message.From.Mailboxes.FirstOrDefault();
                             File.WriteAllText(Path.Combine(contentFolder, name),
                                 "From: " + (from == null ? "" : from.Address) + "\r\n" +
                                 "Sent: " + message.Date.ToString("r") + "\r\n" +
