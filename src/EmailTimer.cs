@@ -486,8 +486,8 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 
 					string subject = "RE:BelneLia License Usage Log: " + Path.GetFileName(fileNames[i]);
 					// The extension is cut from the subject, so "abc.txt" gives "RE:BelneLia
-					// License Usage Log: abc".
-					subject = subject.Substring(0, subject.LastIndexOf("."));
+					// License Usage Log: abc"; a name without one is kept whole.
+					subject = subject.Substring(0, subject.Length - Path.GetExtension(fileNames[i]).Length);
                     List<string> tolist = new List<string> { sender };
 					
 					int ret = SendEmail(m_aspenEmailParamters.GetMailBox(), 
@@ -827,16 +827,18 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 			process.StartInfo.Arguments = "/auto ConfigFile=\"" + m_paramXmlPath + "SLMUsageLogUploadConfiguration.xml\"";
 			process.Start();
 			process.WaitForExit();
+			int exitCode = process.ExitCode;
+			process.Dispose();
 
 			// On -99 or -1 the method returns early, and only the files found in the folder are
 			// uploaded.
-			if (process.ExitCode == -99)
+			if (exitCode == -99)
 			{
 				LogWriter.LogWriter.WriteLog(this.GetType().Name, GENERATE_FILES, "Logprocessor.exe return code: -99, current computer is only an Upload Server!");
 				return;
 			}
 			
-			if (process.ExitCode == -1) 
+			if (exitCode == -1) 
 			{
 				LogWriter.LogWriter.WriteLog(this.GetType().Name, GENERATE_FILES, "Logprocessor.exe return code: -1, Logprocessor failed, see its log for details.");
 				return;
@@ -844,7 +846,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 			
 			// Only exit code 0 reads the upload history file. Any other code is logged as a failed
 			// start.
-			if (process.ExitCode == 0)
+			if (exitCode == 0)
 			{
 				SLMUsageLogUploadConfiguration configPara = new SLMUsageLogUploadConfiguration(m_paramXmlPath);
 				configPara.ReadAll();

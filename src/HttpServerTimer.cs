@@ -239,7 +239,10 @@ namespace BelneLia.RALLAREX.ScheduleTimer
                 {
                     fileServiceClient.Close();
                 }
-                catch {}
+                catch
+                {
+                    fileServiceClient.Abort();
+                }
                 return (int)(Common.ErrorCode.E_UPLOAD_OR_RESUME_FILE_FAILED);
             }
 

@@ -151,9 +151,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
             }
             else if (errorCode == -2)
             {
-                // The branch for -2 prints the text "-3", so the number in the mail differs from
-                // the errorCode received.
-                message += "Error Code: -3. \r\n";
+                message += "Error Code: -2. \r\n";
                 message += "Error Message: Unknown error when uploading file.\r\n";
             }
             else if (errorCode == 10)
@@ -195,7 +193,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         protected int UploadFile(string fileFolder, string fileName)
         {
             string funcName = "UploadFile";
-            string keyFile = AppDomain.CurrentDomain.BaseDirectory.ToString() + "Key\\" + m_sftpParameters.GetUserName() + ".ppk";
+            string keyFile = AppDomain.CurrentDomain.BaseDirectory.ToString() + "Key\\" + m_sftpParameters.GetUserName().Trim() + ".ppk";
             using (SFTPClientHelper helper = new SFTPClientHelper(m_sftpParameters.GetSFTPServer(), m_sftpParameters.GetUserName(), keyFile, m_sftpParameters.GetSFTPPort().Trim()))
             {
                 helper.ProcessRegistry = m_processRegistry;

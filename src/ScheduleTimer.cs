@@ -76,7 +76,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         protected DayOfWeek weekDay;
         protected int monthDay;
         /// <summary>
-        /// Minutes added to m_datetime for each ByRetry firing.
+        /// Minutes after m_datetime at which ByRetry fires.
         /// </summary>
         protected int retryInterval;
 
@@ -92,7 +92,8 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         private bool executed = false;
         private DateTime executeTime;
         /// <summary>
-        /// Base time for ByRetry. It moves forward one retryInterval each time a retry fires.
+        /// Base time for ByRetry. It moves to the time of each firing, one retryInterval on when
+        /// the firing falls in its minute.
         /// </summary>
         private DateTime m_datetime;
 
@@ -130,8 +131,8 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         {
             aTimer = new System.Timers.Timer();
             // 59 s is just under a minute, so the hourly schedules, which test Minute == 0, get a
-            // tick inside that minute. A longer period could skip the minute; a shorter one can
-            // hit it twice, and the run then repeats.
+            // tick inside that minute. A longer period could skip the minute; a second tick in it
+            // is skipped through executeTime.
             aTimer.Interval = 59000;
             aTimer.Enabled = false;
             aTimer.AutoReset = true;
@@ -267,8 +268,9 @@ namespace BelneLia.RALLAREX.ScheduleTimer
                     // minute boundary between reads may fail the test.
                     if (uploadTime == DateTime.Now.Hour)
                     {
-                        if (DateTime.Now.Minute == 0)
+                        if (DateTime.Now.Minute == 0 && executeTime.AddMinutes(1) < DateTime.Now)
                         {
+                            executeTime = DateTime.Now;
                             TimerActivated();
                         }
                     }
@@ -279,8 +281,9 @@ namespace BelneLia.RALLAREX.ScheduleTimer
                     {
                         if (uploadTime == DateTime.Now.Hour)
                         {
-                            if (DateTime.Now.Minute == 0)
+                            if (DateTime.Now.Minute == 0 && executeTime.AddMinutes(1) < DateTime.Now)
                             {
+                                executeTime = DateTime.Now;
                                 TimerActivated();
                             }
                         }
@@ -292,8 +295,9 @@ namespace BelneLia.RALLAREX.ScheduleTimer
                     {
                         if (uploadTime == DateTime.Now.Hour)
                         {
-                            if (DateTime.Now.Minute == 0)
+                            if (DateTime.Now.Minute == 0 && executeTime.AddMinutes(1) < DateTime.Now)
                             {
+                                executeTime = DateTime.Now;
                                 TimerActivated();
                             }
                         }
@@ -314,10 +318,10 @@ namespace BelneLia.RALLAREX.ScheduleTimer
                 {
                     // Times are compared to the minute as text. For example, base 10:00 with retry
                     // 15 fires on the tick that falls in the 10:15 minute. If that minute is
-                    // missed, the base never moves forward, and retries stop for good.
-                    if (this.m_datetime.AddMinutes(this.retryInterval).ToString("yyyyMMddHHmm") == DateTime.Now.ToString("yyyyMMddHHmm"))
+                    // missed, the next tick fires, and the base moves to the time it fired.
+                    if (string.CompareOrdinal(this.m_datetime.AddMinutes(this.retryInterval).ToString("yyyyMMddHHmm"), DateTime.Now.ToString("yyyyMMddHHmm")) <= 0)
                     {
-                        this.m_datetime = this.m_datetime.AddMinutes(this.retryInterval);
+                        this.m_datetime = DateTime.Now;
                         TimerActivated();
                     }
                 }
@@ -330,7 +334,12 @@ namespace BelneLia.RALLAREX.ScheduleTimer
             {
                 // The finally block always clears the thread and sets the event, even after an
                 // exception or the early return for missing files, so later ticks are not blocked.
-                m_workingThread = null;
+                // The thread is cleared under the lock that Kill holds, so Kill aborts it only
+                // while it is still in this tick.
+                lock (criticalSectionLocker)
+                {
+                    m_workingThread = null;
+                }
                 LogWriter.LogWriter.WriteLog(GetType().Name, "Service", "OnTimeEvent\t" + GetType().Name + " Elapsed Event finished.");
                 mrEvent.Set();
             }

@@ -72,6 +72,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
             m_stateIndicator = 1001;
             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(url + "?Action=GUID");
             req.PreAuthenticate = true;
+            req.Credentials = m_credentails;
             req.Method = "GET";
             req.Timeout = 20000;
 
@@ -103,6 +104,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
             m_stateIndicator = 1003;
             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(m_session_uri + "?Action=Authenticate");
             req.PreAuthenticate = true;
+            req.Credentials = m_credentails;
             req.Method = "GET";
             req.Timeout = 20000;
 
@@ -130,6 +132,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
             m_stateIndicator = 1004;
             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(m_session_uri + "?Action=Upload");
             req.PreAuthenticate = true;
+            req.Credentials = m_credentails;
             req.Method = "POST";
             req.Timeout = m_timeout;
             // With buffering off, ContentLength has to be set before the request stream is opened.

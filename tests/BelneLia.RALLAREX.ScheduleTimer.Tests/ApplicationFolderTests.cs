@@ -71,22 +71,27 @@ namespace BelneLia.RALLAREX.ScheduleTimer.Tests
         }
 
         [Fact]
-        public void ByRetryRunsOnceInTheMinuteOfItsBasePlusTheRetryInterval()
+        public void ByRetryRunsOnceInTheMinuteOfItsBasePlusTheRetryIntervalOrOnTheTickAfterThatMinute()
         {
-            App.Wait(() => DateTime.Now.Second < 50);
-            ScheduleTimer timer = new HttpsTimer();
-            try
+            int runs = 0;
+            foreach (int minutesAgo in new[] { 2, 3 })
             {
-                timer.InitializeTimer(UploadInterval.ByRetry, 0, DayOfWeek.Sunday, 1, 2, DateTime.Now.AddMinutes(-2));
-                timer.Interval = 200;
-                Assert.True(App.Wait(() => App.Count(App.Log(), Ticked) >= 10));
+                App.Wait(() => DateTime.Now.Second < 50);
+                int ticks = App.Count(App.Log(), Ticked);
+                ScheduleTimer timer = new HttpsTimer();
+                try
+                {
+                    timer.InitializeTimer(UploadInterval.ByRetry, 0, DayOfWeek.Sunday, 1, 2, DateTime.Now.AddMinutes(-minutesAgo));
+                    timer.Interval = 200;
+                    Assert.True(App.Wait(() => App.Count(App.Log(), Ticked) >= ticks + 10));
+                }
+                finally
+                {
+                    timer.Dispose();
+                    timer.WaitOne();
+                }
+                Assert.Equal(++runs, App.Count(App.Log(), Ran));
             }
-            finally
-            {
-                timer.Dispose();
-                timer.WaitOne();
-            }
-            Assert.Equal(1, App.Count(App.Log(), Ran));
         }
 
         [Fact]

@@ -80,13 +80,15 @@ namespace BelneLia.RALLAREX.ScheduleTimer.Tests
             byte[] zip = App.WriteFile("UploadFiles", "ATSLMZIP_1.zip");
             App.Tick(UploadToolType.EMAIL, false, () => App.Mails("aspen").Count == 1);
             string name = App.Files("Archive").Single();
+            Directory.CreateDirectory(App.Dir + "EmailContents");
+            File.WriteAllText(App.Dir + "EmailContents/Note", "From: client@localhost\r\nSent: Mon\r\n");
 
             EmailTimer server = new EmailTimer(false);
             try
             {
                 server.InitializeTimer(UploadInterval.WhenEvent, 0, DateTime.Now.DayOfWeek, DateTime.Now.Day, 0, DateTime.Now);
                 server.Interval = 200;
-                Assert.True(App.Wait(() => App.Mails("client").Count == 1), App.Log());
+                Assert.True(App.Wait(() => App.Mails("client").Count == 2), App.Log());
             }
             finally
             {
@@ -95,7 +97,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer.Tests
             }
 
             Assert.Equal(zip, File.ReadAllBytes(App.Dir + "Received/" + name));
-            MimeMessage reply = App.Mails("client").Single();
+            MimeMessage reply = App.Mails("client").Single(mail => mail.Subject != "RE:BelneLia License Usage Log: Note");
             Assert.Equal("RE:BelneLia License Usage Log: " + name, reply.Subject);
             Assert.Equal("aspen@localhost", reply.From.Mailboxes.Single().Address);
             Assert.Matches(@"^From: client@localhost\r?\nSent: \w{3}, \d", reply.TextBody);
