@@ -55,7 +55,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 			else
 			{				
 				m_checkList = new ArrayList();
-				string path = AppDomain.CurrentDomain.BaseDirectory.ToString();
+				string path = AppDomain.CurrentDomain.BaseDirectory;
 				m_checkList.Add(path + "BelneLia.RALLAREX.AspenService.exe");
 				m_checkList.Add(path + "BelneLia.RALLAREX.Common.dll");
 				m_checkList.Add(path + "BelneLia.RALLAREX.Cryptography.dll");
@@ -411,7 +411,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 		{
 			const string REPLY_EMAIL = "ReplyEmail";
 
-			string folderContent = AppDomain.CurrentDomain.BaseDirectory.ToString() + "EmailContents\\";
+			string folderContent = AppDomain.CurrentDomain.BaseDirectory + "EmailContents\\";
 			if (Directory.Exists(folderContent))
 			{
 				string[] fileNames = Directory.GetFiles(folderContent);
@@ -527,7 +527,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 			}
 			// The server side checks only that a "logs" folder exists and creates it if needed. If
 			// it cannot be created, this tick does nothing.
-			string folderName = AppDomain.CurrentDomain.BaseDirectory.ToString() + "logs\\";
+			string folderName = AppDomain.CurrentDomain.BaseDirectory + "logs\\";
 			if (!Directory.Exists(folderName))
 			{
 				try
@@ -597,7 +597,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 		public const string MOVE_ARCHIVE_FOLDER_FAILED_EXT = ".arc";
 		public const string MOVE_FAILED_FOLDER_FAILED_EXT = ".fai";
 
-		protected string m_paramXmlPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + "Xml\\";
+		protected string m_paramXmlPath = AppDomain.CurrentDomain.BaseDirectory + "Xml\\";
 		protected GeneralXmlDoc m_generalParameters;
 		protected List<string> m_files;
 		protected string m_folder = "";
@@ -823,7 +823,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 			LogWriter.LogWriter.WriteLog(this.GetType().Name, GENERATE_FILES, "Find " + m_files.Count.ToString() + " files already under upload folder '" + m_folder + "'");
 
 			Process process = new Process();
-			process.StartInfo.FileName = AppDomain.CurrentDomain.BaseDirectory.ToString() + "LogProcessor.exe";	
+			process.StartInfo.FileName = AppDomain.CurrentDomain.BaseDirectory + "LogProcessor.exe";	
 			process.StartInfo.Arguments = "/auto ConfigFile=\"" + m_paramXmlPath + "SLMUsageLogUploadConfiguration.xml\"";
 			process.Start();
 			process.WaitForExit();

@@ -30,7 +30,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         {
             string methodName = "ResumeUploadFile";
 
-            string keyPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + "Key\\" + m_sftpParameters.GetUserName().Trim() + ".ppk";
+            string keyPath = AppDomain.CurrentDomain.BaseDirectory + "Key\\" + m_sftpParameters.GetUserName().Trim() + ".ppk";
 
             using (SFTPClientHelperReput emailSender = new SFTPClientHelperReput(
                 m_sftpParameters.GetSFTPServer(),

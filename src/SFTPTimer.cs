@@ -35,7 +35,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         {
             // The key file is found as Key\<user name>.ppk under the application folder. Here the
             // user name is trimmed, while UploadFile builds the same path without trimming.
-            string keyFile = AppDomain.CurrentDomain.BaseDirectory.ToString() + "Key\\" + m_sftpParameters.GetUserName().Trim() + ".ppk";
+            string keyFile = AppDomain.CurrentDomain.BaseDirectory + "Key\\" + m_sftpParameters.GetUserName().Trim() + ".ppk";
             
             using (SFTPClientHelperMv helper = new SFTPClientHelperMv(m_sftpParameters.GetSFTPServer(), m_sftpParameters.GetUserName(), keyFile, m_sftpParameters.GetSFTPPort().Trim()))
             {
@@ -193,7 +193,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         protected int UploadFile(string fileFolder, string fileName)
         {
             string funcName = "UploadFile";
-            string keyFile = AppDomain.CurrentDomain.BaseDirectory.ToString() + "Key\\" + m_sftpParameters.GetUserName().Trim() + ".ppk";
+            string keyFile = AppDomain.CurrentDomain.BaseDirectory + "Key\\" + m_sftpParameters.GetUserName().Trim() + ".ppk";
             using (SFTPClientHelper helper = new SFTPClientHelper(m_sftpParameters.GetSFTPServer(), m_sftpParameters.GetUserName(), keyFile, m_sftpParameters.GetSFTPPort().Trim()))
             {
                 helper.ProcessRegistry = m_processRegistry;

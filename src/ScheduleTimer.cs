@@ -38,7 +38,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         /// <summary>
         /// xml parameter path
         /// </summary>
-        protected string m_paramXmlPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + @"Xml\";
+        protected string m_paramXmlPath = AppDomain.CurrentDomain.BaseDirectory + @"Xml\";
 
         /// <summary>
         /// On process registry
@@ -842,7 +842,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         protected virtual void GenerateChecklist()
         {
             m_checkList = new ArrayList();
-            string appRuningPath = AppDomain.CurrentDomain.BaseDirectory.ToString();
+            string appRuningPath = AppDomain.CurrentDomain.BaseDirectory;
             m_checkList.Add(appRuningPath + "zip.exe");
             m_checkList.Add(appRuningPath + "BelneLia.RALLAREX.Common.dll");
             m_checkList.Add(appRuningPath + "BelneLia.RALLAREX.Cryptography.dll");

@@ -14,7 +14,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         /// </summary>
         public static List<ScheduleTimer> CreateTimers(UploadToolType type)
         {
-            string uploadToolRootFolder = AppDomain.CurrentDomain.BaseDirectory.ToString() + "Xml\\";
+            string uploadToolRootFolder = AppDomain.CurrentDomain.BaseDirectory + "Xml\\";
             List<ScheduleTimer> timers = new List<ScheduleTimer>();
             switch (type)
             {
@@ -112,7 +112,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 
         private static void InitializeTimer(ScheduleTimer timer)
         {
-            ScheduleXmlDoc scheduleParameters = new ScheduleXmlDoc(AppDomain.CurrentDomain.BaseDirectory.ToString() + "Xml\\");
+            ScheduleXmlDoc scheduleParameters = new ScheduleXmlDoc(AppDomain.CurrentDomain.BaseDirectory + "Xml\\");
 
             scheduleParameters.ReadAll();
 
