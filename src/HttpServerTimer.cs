@@ -31,22 +31,22 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         protected override void SendFailure(string fileName, int errorCode)
         {
             string strMailContent = "Error uploading file <" + fileName + "> to HTTP server <" + m_transferClientParamters.HttpServer + ">. The failed file will stay in the " + GetFailedFolderName() + " folder under the application folder.\r\n";
-            if (errorCode == 1) //GET_FILE_HASH_FAILED
+            if (errorCode == (int)Common.ErrorCode.E_GET_FILE_HASH_FAILED)
             {
                 strMailContent += "Error Code: " + ((int)( Common.ErrorCode.E_GET_FILE_HASH_FAILED)).ToString() + ". \r\n";
                 strMailContent += "Error Message: Failed to get local file hash.\r\n";
             }
-            else if (errorCode == 2)//INIT_CLIENT_FAILED
+            else if (errorCode == (int)Common.ErrorCode.E_INIT_CLT_FAILED)
             {
                 strMailContent += "Error Code: " + ((int)( Common.ErrorCode.E_INIT_CLT_FAILED)).ToString() + ". \r\n";
                 strMailContent += "Error Message: Failed to initialize wcf transfter client, make sure server name and related credentails are correct.\r\n";
             }
-            else if (errorCode == 3) 
+            else if (errorCode == (int)Common.ErrorCode.E_UPLOAD_OR_RESUME_FILE_FAILED)
             {
                 strMailContent += "Error Code: " + ((int)(Common.ErrorCode.E_UPLOAD_OR_RESUME_FILE_FAILED)).ToString() + ". \r\n";
                 strMailContent += "Error Message: Unexpected error occurred.\r\n";
             }
-            else if (errorCode == 4) 
+            else if (errorCode == (int)Common.ErrorCode.E_UPLOAD_INVALID_SERVER)
             {
                 strMailContent += "Error Code: " + ((int)(Common.ErrorCode.E_UPLOAD_INVALID_SERVER)).ToString() + ". \r\n";
                 strMailContent += "Error Message: HTTP server is not set properly.\r\n";

@@ -41,37 +41,37 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         protected override void SendFailure(string fileName, int errorCode)
         {
             string strMailContent = "Error uploading file <" + fileName + "> to Contoso HTTPS server. The failed file will stay in the " + this.GetFailedFolderName() + " folder under the application folder.\r\n";
-            if (errorCode == 1) //E_UPLOAD_NO_FILE_UPLOADER_URL
+            if (errorCode == (int)Common.ErrorCode.E_UPLOAD_NO_FILE_UPLOADER_URL)
             {
                 strMailContent += "Error Code: " + ((int)( Common.ErrorCode.E_UPLOAD_NO_FILE_UPLOADER_URL)).ToString() + ". \r\n";
                 strMailContent += "Error Message: Invalid configuration, File Uploader URL is empty.\r\n";
             }
-            else if (errorCode == 2)
+            else if (errorCode == (int)Common.ErrorCode.E_UPLOAD_MAX_REQUEST_LENGTH_EXCEED)
             {
                 strMailContent += "Error Code: " + ((int)( Common.ErrorCode.E_UPLOAD_MAX_REQUEST_LENGTH_EXCEED)).ToString() + ". \r\n";
                 strMailContent += "Error Message: " + "File size is too large, max allowed size is " + this.m_httpsParameters.MaxRequestLength.ToString() + " KB.\r\n";
             }
-            else if (errorCode == 1001)
+            else if (errorCode == (int)Common.ErrorCode.E_UPLOAD_GET_GUID_FAIL)
             {
                 strMailContent += "Error Code: " +((int)(Common.ErrorCode.E_UPLOAD_GET_GUID_FAIL)).ToString() + ". \r\n";
                 strMailContent += "Error Message: Failed to get GUID from server.\r\n";
             }
-            else if (errorCode == 1002)
+            else if (errorCode == (int)Common.ErrorCode.E_UPLOAD_SIGN_GUID_FAIL)
             {
                 strMailContent += "Error Code: " + ((int)(Common.ErrorCode.E_UPLOAD_SIGN_GUID_FAIL)).ToString() + ". \r\n";
                 strMailContent += "Error Message: Failed to sign GUID.\r\n";
             }
-            else if (errorCode == 1003)
+            else if (errorCode == (int)Common.ErrorCode.E_UPLOAD_AUTH_FAIL)
             {
                 strMailContent += "Error Code: " + ((int)(Common.ErrorCode.E_UPLOAD_AUTH_FAIL)).ToString() + ". \r\n";
                 strMailContent += "Error Message: Failed to be authenticated by server.\r\n";
             }
-            else if (errorCode == 1004)
+            else if (errorCode == (int)Common.ErrorCode.E_UPLOAD_SEND_FILE_BINARY_FAIL)
             {
                 strMailContent += "Error Code: " + ((int)(Common.ErrorCode.E_UPLOAD_SEND_FILE_BINARY_FAIL)).ToString() + ". \r\n";
                 strMailContent += "Error Message: Failed to send file binary to server.\r\n";
             }
-            else if (errorCode == 1005)
+            else if (errorCode == (int)Common.ErrorCode.E_UPLOAD_FILE_FAIL)
             {
                 strMailContent += "Error Code: " + ((int)(Common.ErrorCode.E_UPLOAD_FILE_FAIL)).ToString() + ". \r\n";
                 strMailContent += "Error Message: Failed to upload file.\r\n";
@@ -108,17 +108,17 @@ namespace BelneLia.RALLAREX.ScheduleTimer
                 string generalFileName = companyId + "_" + siteId + "_" + m_generalParameters.GetMailBox() + "_" +
                                   DateTime.Now.ToString("yyyyMMddHHmmss") +
                                   "_DONE-" + fileName.Substring(fileName.LastIndexOf("ATSLMZIP"));
-                // Over 220 characters the mailbox and timestamp are dropped as a fallback, which
-                // also makes the name lose its time uniqueness.
-                if (generalFileName.Length > 220)
+                // Over FILE_NAME_MAX_LEN (220) characters the mailbox and timestamp are dropped as a
+                // fallback, which also makes the name lose its time uniqueness.
+                if (generalFileName.Length > FileCollection.FILE_NAME_MAX_LEN)
                 {
                     generalFileName = companyId + "_" + siteId +
                                    "_DONE-" + fileName.Substring(fileName.LastIndexOf("ATSLMZIP"));
                 }
 
-                if (generalFileName.Length > 220)
+                if (generalFileName.Length > FileCollection.FILE_NAME_MAX_LEN)
                 {
-                    LogWriter.LogWriter.WriteLog("File name length should less than " + 220.ToString());
+                    LogWriter.LogWriter.WriteLog("File name length should less than " + FileCollection.FILE_NAME_MAX_LEN.ToString());
                     return false;
                 }
 

@@ -30,17 +30,17 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         protected override void SendFailure(string fileName, int errorCode)
         {
             string strMailContent = "Error uploading file <" + fileName + "> to network share location <" + this.m_networkShareParameters.ShareLocation + ">. The failed file will stay in the " + this.GetFailedFolderName() + " folder under the application folder.\r\n";
-            if(errorCode == 1)
+            if(errorCode == (int)Common.ErrorCode.E_COPY_FILE_FAILED)
             {
                 strMailContent += "Error Code: " + ((int)( Common.ErrorCode.E_COPY_FILE_FAILED)).ToString() + ". \r\n";
                 strMailContent += "Error Message: Failed to copy file to shared folder location.\r\n";
             }
-            else if (errorCode == 5)
+            else if (errorCode == (int)Common.ErrorCode.E_SHARED_FOLDER_NOT_FOUND)
             {
                 strMailContent += "Error Code: " + ((int)( Common.ErrorCode.E_SHARED_FOLDER_NOT_FOUND)).ToString() + ". \r\n";
                 strMailContent += "Error Message: Shared folder location could not be accessed. Please make sure to specify the correct network location and specify a user account with read/write permission to that shared folder.\r\n";
             }
-            else if (errorCode == 6)
+            else if (errorCode == (int)Common.ErrorCode.E_IMPERSONATE_FAIL)
             {
                 strMailContent += "Error Code: " + ((int)( Common.ErrorCode.E_IMPERSONATE_FAIL)).ToString() + ". \r\n";
                 strMailContent += "Error Message: Failed to impersonate specified account, user name or password invalid.\r\n";

@@ -354,17 +354,17 @@ namespace BelneLia.RALLAREX.ScheduleTimer
                 // "C_U_M_20240101120000_DONE-ATSLMZIP1.zip".
                 string newFileName = m_sftpParameters.GetCompany() + "_" + m_sftpParameters.GetUserName() + "_" + m_generalParameters.GetMailBox() + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + "_DONE-" + fileName.Substring(fileName.LastIndexOf("ATSLMZIP"));
 
-                // If the full name is longer than 220 characters, the mailbox and timestamp are
-                // dropped to make it shorter. Without the timestamp, two files with the same tail
-                // can get the same name.
-                if (newFileName.Length > 220)
+                // If the full name is longer than FILE_NAME_MAX_LEN (220) characters, the mailbox
+                // and timestamp are dropped to make it shorter. Without the timestamp, two files
+                // with the same tail can get the same name.
+                if (newFileName.Length > FileCollection.FILE_NAME_MAX_LEN)
                 {
                     newFileName = m_sftpParameters.GetCompany() + "_" + m_sftpParameters.GetUserName() + "_DONE-" + fileName.Substring(fileName.LastIndexOf("ATSLMZIP"));
                 }
 
-                if (newFileName.Length > 220)
+                if (newFileName.Length > FileCollection.FILE_NAME_MAX_LEN)
                 {
-                    LogWriter.LogWriter.WriteLog(GetType().Name, funcName,"File name length should less than " + 220.ToString());
+                    LogWriter.LogWriter.WriteLog(GetType().Name, funcName,"File name length should less than " + FileCollection.FILE_NAME_MAX_LEN.ToString());
                     return false;
                 }
 

@@ -69,7 +69,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         /// </summary>
         string GetGUID(string url)
         {
-            m_stateIndicator = 1001;
+            m_stateIndicator = (int)ErrorCode.E_UPLOAD_GET_GUID_FAIL;
             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(url + "?Action=GUID");
             req.PreAuthenticate = true;
             req.Credentials = m_credentails;
@@ -96,12 +96,12 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 
         void Authenticate(string originalGUID)
         {
-            m_stateIndicator = 1002;
+            m_stateIndicator = (int)ErrorCode.E_UPLOAD_SIGN_GUID_FAIL;
             // The GUID header is read as a comma-separated list. Each part is signed and the
             // results are joined again with commas.
             string signedGUID = Utility.Join(Hash.SignData(Utility.Split(originalGUID, new char[] { ',' })), ",");
 
-            m_stateIndicator = 1003;
+            m_stateIndicator = (int)ErrorCode.E_UPLOAD_AUTH_FAIL;
             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(m_session_uri + "?Action=Authenticate");
             req.PreAuthenticate = true;
             req.Credentials = m_credentails;
@@ -129,7 +129,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 
         void Upload(string file)
         {
-            m_stateIndicator = 1004;
+            m_stateIndicator = (int)ErrorCode.E_UPLOAD_SEND_FILE_BINARY_FAIL;
             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(m_session_uri + "?Action=Upload");
             req.PreAuthenticate = true;
             req.Credentials = m_credentails;
@@ -172,7 +172,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
                 }
             }
 
-            m_stateIndicator = 1005;
+            m_stateIndicator = (int)ErrorCode.E_UPLOAD_FILE_FAIL;
             using (WebResponse resp = req.GetResponse())
             {
                 using (Stream stm = resp.GetResponseStream())
