@@ -32,17 +32,17 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 
             string keyPath = AppDomain.CurrentDomain.BaseDirectory + "Key\\" + m_sftpParameters.GetUserName().Trim() + ".ppk";
 
-            using (SFTPClientHelperReput emailSender = new SFTPClientHelperReput(
+            using (SFTPClientHelperReput helper = new SFTPClientHelperReput(
                 m_sftpParameters.GetSFTPServer(),
                 m_sftpParameters.GetUserName(),
                 keyPath,
                 m_sftpParameters.GetSFTPPort().Trim()))
             {
                 // Process registry.
-                emailSender.ProcessRegistry = m_processRegistry;
+                helper.ProcessRegistry = m_processRegistry;
 
                 // Prepare parameters.
-                emailSender.UploadFileFolder = fileFolder;
+                helper.UploadFileFolder = fileFolder;
 
 
                 // Launch process to upload file using CMDLINE tool.
@@ -54,9 +54,9 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 
                 try
                 {
-                    emailSender.FileName = fileName;
-                    emailSender.PrepareCmdLine();
-                    iRes = emailSender.Start();
+                    helper.FileName = fileName;
+                    helper.PrepareCmdLine();
+                    iRes = helper.Start();
 
                     // The lock is taken here on success and on failure, and is released later in
                     // UploadFiles. The -3 path returns before this point.
@@ -158,7 +158,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 
                     // Lock held during the archive or failed move, so Kill does not abort the
                     // thread in the middle of it.
-                    OnTryEnterCriticalRegion(this, null); ;
+                    OnTryEnterCriticalRegion(this, null);
 
 
                     if (result == 0)
@@ -176,7 +176,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
                         m_fileCollections[i].MoveToFailed(fileFullName);
                     }
 
-                    OnEndCriticalRegion(this, null); ;
+                    OnEndCriticalRegion(this, null);
                 }
 
             }

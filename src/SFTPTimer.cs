@@ -33,8 +33,8 @@ namespace BelneLia.RALLAREX.ScheduleTimer
         /// </summary>
         protected int CompleteUpload(string fileName, string newFileName)
         {
-            // The key file is found as Key\<user name>.ppk under the application folder. Here the
-            // user name is trimmed, while UploadFile builds the same path without trimming.
+            // The key file is found as Key\<trimmed user name>.ppk under the application folder,
+            // the same path that UploadFile builds.
             string keyFile = AppDomain.CurrentDomain.BaseDirectory + "Key\\" + m_sftpParameters.GetUserName().Trim() + ".ppk";
             
             using (SFTPClientHelperMv helper = new SFTPClientHelperMv(m_sftpParameters.GetSFTPServer(), m_sftpParameters.GetUserName(), keyFile, m_sftpParameters.GetSFTPPort().Trim()))
