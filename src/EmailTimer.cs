@@ -704,7 +704,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 
 		public void MoveToFailed(string src)
 		{
-			const string METHOD_MOVE_ARCHIVE = "MoveToFailed";
+			const string METHOD_MOVE_FAILED = "MoveToFailed";
 			if (File.Exists(src))
 			{
 				try
@@ -715,7 +715,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 				}
 				catch(Exception ex)
 				{
-					LogWriter.LogWriter.WriteLog(this.GetType().Name, METHOD_MOVE_ARCHIVE, "Failed to move file <" + src + "> to Failed folder " + m_generalParameters.GetFailedFolder() + ", Error: " + ex.ToString());
+					LogWriter.LogWriter.WriteLog(this.GetType().Name, METHOD_MOVE_FAILED, "Failed to move file <" + src + "> to Failed folder " + m_generalParameters.GetFailedFolder() + ", Error: " + ex.ToString());
 					try
 					{
 						// The ".fai" suffix marks a failed-folder move to be retried by PreProcess
@@ -724,7 +724,7 @@ namespace BelneLia.RALLAREX.ScheduleTimer
 					}
 					catch(Exception e)
 					{
-						LogWriter.LogWriter.WriteLog(this.GetType().Name, METHOD_MOVE_ARCHIVE, "Failed to rename file <" + src + "> to *.fai, Error: " + e.ToString());
+						LogWriter.LogWriter.WriteLog(this.GetType().Name, METHOD_MOVE_FAILED, "Failed to rename file <" + src + "> to *.fai, Error: " + e.ToString());
 					}
 				}
 			}

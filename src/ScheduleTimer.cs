@@ -586,11 +586,9 @@ namespace BelneLia.RALLAREX.ScheduleTimer
                     emailSender.Subject = subject;
                     emailSender.PrepareCmdLine();
 
-                    string cmdLine = emailSender.ComandLine;
                     // NUL characters are removed from the prepared command line before the process
                     // starts.
-                    cmdLine = cmdLine.Replace("\0", "");
-                    emailSender.ComandLine = cmdLine;
+                    emailSender.ComandLine = emailSender.ComandLine.Replace("\0", "");
 
                     int result = emailSender.Start();
 
